@@ -363,7 +363,7 @@ public class HoneywellThermostat : CPLLCHVACDevice, IHoneywellDevice
 
         // A failed put returns before the lock, so cached settings and the block time stay as they
         // were.
-        if (!home.putCommand($"devices/thermostats/{Uri.EscapeDataString(ID)}", location, newThing))
+        if (!home.putCommand($"v2/devices/thermostats/{Uri.EscapeDataString(ID)}", location, newThing))
         { return false; }
 
         lock (device)

@@ -678,7 +678,7 @@ public class SOLNOTECHoneywellHome : SOLNOTEC.BaseClass.SOLNOTECBaseActions
     /// <summary>
     /// Sends one command; returns whether the device accepted it.
     /// </summary>
-    internal bool send(string path, string id, JObject body)
+    internal bool putCommand(string path, string id, JObject body)
     {
         onConsole?.Invoke($"Send: {path} -> {body?.ToString(Formatting.None)}");
 

@@ -97,10 +97,10 @@ namespace SOLNOTEC.License
 			Match match = Match.Empty;
 			// Two spellings of the version key are tried in order and the first match wins; a null
 			// response is treated as empty.
-			string[] expression = new string[2] { "processOSversion=(\\d+).(\\d+).(\\d+)", "processOSVer=(\\d+).(\\d+).(\\d+)" };
+			string[] expression = new string[2] { "processOSversion=((\\d+).(\\d+).\\d+)", "processOSVer=((\\d+).(\\d+).\\d+)" };
 			foreach (string pattern in expression)
 			{
-				match = Regex.Match(message ?? string.Empty, Regex.Escape(pattern) + " \\(Tag=([\\w ]*)\\)");
+				match = Regex.Match(message ?? string.Empty, pattern + " \\(Tag=([\\w ]*)\\)");
 				if (match.Success)
 				{
 					break;

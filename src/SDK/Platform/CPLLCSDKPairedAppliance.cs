@@ -25,6 +25,16 @@ public class CPLLCSDKPairedAppliance : CPLLCSDKPlatformExtension
     /// </summary>
     public System.Action<CPLLCSDKPairedAppliance>? onApplied;
 
+    public CPLLCSDKPairedAppliance(CPLLCSDKPlatform owner, SOLNOTECApplianceDevice device) :
+        base(owner, device.ID)
+    {
+        Device = device;
+        setAppliance(device);
+        Base = this;
+        Entity = this;
+        setDevice(new CPLLCSDKDeviceAppliance(Base, device));
+    }
+
     private SOLNOTECApplianceDevice getAppliance()
     {
         return appliance;

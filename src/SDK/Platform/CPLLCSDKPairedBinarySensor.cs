@@ -21,6 +21,16 @@ public class CPLLCSDKPairedBinarySensor : CPLLCSDKPlatformExtension
     private CPLLCSDKDeviceRelay deviceRelay;
     public System.Action<CPLLCSDKPairedBinarySensor>? onApplied;
 
+    public CPLLCSDKPairedBinarySensor(CPLLCSDKPlatform owner, SOLNOTECRelayDevice device) :
+        base(owner, device.ID)
+    {
+        Device = device;
+        setRelay(device);
+        Base = this;
+        Entity = this;
+        setDevice(new CPLLCSDKDeviceRelay(Base, device));
+    }
+
     private SOLNOTECRelayDevice getRelay()
     {
         return relay;

@@ -189,7 +189,7 @@ public class Platform : CPLLCSDKPlatform
             return string.Empty;
         }
 
-        var link = localUrl == string.Empty ? SOLNOTECHoneywellHome.apiBaseUrl : localUrl;
+        var link = localUrl == string.Empty ? SOLNOTECHoneywellHome.cApi : localUrl;
 
         // A throwaway client only checks the credentials and is disposed even if checkLogin
         // throws. A null result is treated as unknown and does not block linking.
@@ -341,7 +341,7 @@ public class Platform : CPLLCSDKPlatform
         }
 
         var client = new SOLNOTECHoneywellHome();
-        client.apiUrl = link == string.Empty ? SOLNOTECHoneywellHome.apiBaseUrl : link;
+        client.apiUrl = link == string.Empty ? SOLNOTECHoneywellHome.cApi : link;
         client.clientId = cid;
         client.clientSecret = sec;
         client.redirectUri = "157ad6d92c9-14";
@@ -466,7 +466,7 @@ public class Platform : CPLLCSDKPlatform
         try
         {
             var id = (gfo().getString("157ad6d92c9-5") ?? string.Empty).Trim();
-            var link = activeClient != null ? activeClient.apiUrl : SOLNOTECHoneywellHome.apiBaseUrl;
+            var link = activeClient != null ? activeClient.apiUrl : SOLNOTECHoneywellHome.cApi;
             // Without a client id the field shows a fixed value. Otherwise the authorize URL is
             // built from the id and the current client's API URL, or the default base URL.
             gfo().setLive("157ad6d92c9-11", id == string.Empty ? "157ad6d92c9-14" : SOLNOTECHoneywellHome.authorizeUrl(id, "157ad6d92c9-14", "157ad6d892c-28", link));
