@@ -25,15 +25,12 @@ namespace SOLNOTEC.SDK.Device {
             State["Fans"] = string.Join(",", thermostat.fanModes.Keys);
             State["Hold"] = thermostat.currentSmart;
             State["Holds"] = string.Join(",", thermostat.smartModes.Keys);
-            if (thermostat.hasCurrentTemp) State["Temperature"] = shown(thermostat.currentTemp);
+            if (thermostat.hasCurrentTemp) State["Temperature"] = fields.shown(thermostat.currentTemp, thermostat.isCentigrade);
             if (thermostat.hasHumidity) State["Humidity"] = thermostat.humidity.ToString("0", CultureInfo.InvariantCulture);
-            State["Heat"] = shown(thermostat.heat.value);
-            State["Cool"] = shown(thermostat.cool.value);
-            State["Auto"] = shown(thermostat.auto.value);
+            State["Heat"] = fields.shown(thermostat.heat.value, thermostat.isCentigrade);
+            State["Cool"] = fields.shown(thermostat.cool.value, thermostat.isCentigrade);
+            State["Auto"] = fields.shown(thermostat.auto.value, thermostat.isCentigrade);
         }
-
-        private string shown(double temp)
-            => CPLLCSDKFieldOptions.convert(temp, thermostat.isCentigrade, fields.isCelsius()).ToString("0.#", CultureInfo.InvariantCulture);
 
         /// <summary>
         /// One request from the host; false when the name or the setpoint is not understood.

@@ -23,7 +23,7 @@ namespace SOLNOTEC.SDK.Device {
             if (kind == SOLNOTECSensorKind.water) State["Water"] = sensor.isOn ? "wet" : "dry";
             if (!fields.hasNativeSensors()) return;
             if (sensor.hasTemperature)
-                State["Temperature"] = CPLLCSDKFieldOptions.convert(sensor.temperature, sensor.isCelsius, fields.isCelsius()).ToString("0.#", CultureInfo.InvariantCulture);
+                State["Temperature"] = fields.shown(sensor.temperature, sensor.isCelsius);
             if (sensor.hasHumidity) State["Humidity"] = sensor.humidity.ToString(CultureInfo.InvariantCulture);
             if (sensor.hasBatteryLevel) State["Battery"] = sensor.batteryLevel.ToString(CultureInfo.InvariantCulture);
         }

@@ -109,6 +109,12 @@ public class CPLLCSDKFieldOptions
     public static double convert(double temp, bool fromCelsius, bool toCelsius)
         => fromCelsius == toCelsius ? temp : toCelsius ? (temp - 32) * 5 / 9 : temp * 9 / 5 + 32;
 
+    /// <summary>
+    /// A device's temperature as the page's scale shows it.
+    /// </summary>
+    public string shown(double temp, bool deviceCelsius)
+        => convert(temp, deviceCelsius, isCelsius()).ToString("0.#", CultureInfo.InvariantCulture);
+
     public void setLive(string key, string value) => fields[key].Live = value;
 
     /// <summary>

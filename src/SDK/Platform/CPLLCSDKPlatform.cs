@@ -132,8 +132,8 @@ public abstract class CPLLCSDKPlatform : IDisposable
                 if (gfk().TryGetValue(pair.Key, out var field) && !field.ReadOnly)
                     field.Value = Convert.ToString(pair.Value?.Value, System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty;
             }
-            if (gfk().ContainsKey(CPLLCSDKFieldOptions.cPolling) && fields.getPollingSeconds() < 0)
-                invalidOption(CPLLCSDKFieldOptions.cPolling, $"{gfk()[CPLLCSDKFieldOptions.cPolling].Minimum}..{gfk()[CPLLCSDKFieldOptions.cPolling].Maximum}");
+            if (gfk().TryGetValue(CPLLCSDKFieldOptions.cPolling, out var polling) && fields.getPollingSeconds() < 0)
+                invalidOption(polling.Key, $"{polling.Minimum}..{polling.Maximum}");
 
             applyHandler?.Invoke(action, stepId);
 
