@@ -32,7 +32,10 @@ public class CPLLCSDKPairedAppliance : CPLLCSDKPlatformExtension
         setAppliance(device);
         Base = this;
         Entity = this;
+        disposeWrapper = () => getDevice()?.Dispose();
         setDevice(new CPLLCSDKDeviceAppliance(Base, device));
+        getDevice().establishAttributes(ApplyConfigurationItems);
+        Display = getDevice();
     }
 
     private SOLNOTECApplianceDevice getAppliance()

@@ -28,7 +28,10 @@ public class CPLLCSDKPairedBinarySensor : CPLLCSDKPlatformExtension
         setRelay(device);
         Base = this;
         Entity = this;
+        disposeWrapper = () => getDevice()?.Dispose();
         setDevice(new CPLLCSDKDeviceRelay(Base, device));
+        getDevice().establishAttributes(ApplyConfigurationItems);
+        Display = getDevice();
     }
 
     private SOLNOTECRelayDevice getRelay()

@@ -74,6 +74,7 @@ public class CPLLCSDKPairedButton : CPLLCSDKPlatformExtension
         setDevice(new CPLLCSDKDeviceButton(Base, getButton()));
         getDevice().establishAttributes(ApplyConfigurationItems);
         getDevice().establishProperties();
+        Display = getDevice();
     }
 
     private SOLNOTECButtonDevice getButton()
