@@ -1,7 +1,6 @@
 // The shared SDK pairings and the relay light, as a caller of the SDK joins them to a platform.
 using System.Collections.Generic;
 using Crestron.DeviceDrivers.EntityModel.Data;
-using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Device;
@@ -20,7 +19,7 @@ public class PairingTests
         public override void pollingUpdate() { }
     }
 
-    private static Platform Start() => new Platform(new DriverControllerCreationArgs("sdk"), new DriverImplementationResources(Wait.TempFolder()));
+    private static Platform Start() => PlatformTests.Start(Wait.TempFolder());
 
     [Fact]
     public void RelayAsLightSwitchesTheRelay()

@@ -18,7 +18,7 @@ public class PlatformTests
 {
     const string cId = "157ad6d92c9-5", cSecret = "157ad6d92c9-8", cCode = "157ad6d892c-2", cLocal = "157ad6d892c-2a";
 
-    private static Platform Start(string storage) => new Platform(new DriverControllerCreationArgs("honeywell"), new DriverImplementationResources(storage));
+    internal static Platform Start(string storage) => new Platform(new DriverControllerCreationArgs("honeywell"), new DriverImplementationResources(storage));
 
     private static Dictionary<string, string> Apply(Platform platform, params (string key, string value)[] values)
         => platform.ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction.Apply, platform.LinkStep,
