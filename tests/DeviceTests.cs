@@ -19,8 +19,8 @@ public class DeviceTests
         using var scripted = new ScriptedCloud();
         scripted.Serve(
             Device(0, "FULL"),
-            Device(0, "TCC", d => { ((JObject)d["changeableValues"]!).Remove("scheduleAction"); d["fanModes"] = new JArray("Off", "Heat", "Cool", "Emergency Heat"); }),
-            Device(0, "HEAT", d => { d["fanModes"] = new JArray("Off", "Heat"); d["units"] = "C"; d.Remove("minHeatSetpoint"); d.Remove("maxHeatSetpoint"); }));
+            Device(0, "TCC", d => { ((JObject)d["changeableValues"]!).Remove("scheduleAction"); d["allowedModes"] = new JArray("Off", "Heat", "Cool", "Emergency Heat"); }),
+            Device(0, "HEAT", d => { d["allowedModes"] = new JArray("Off", "Heat"); d["units"] = "C"; d.Remove("minHeatSetpoint"); d.Remove("maxHeatSetpoint"); }));
         using var home = Home(scripted.Url, "r");
         home.Link();
 

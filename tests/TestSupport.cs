@@ -103,7 +103,7 @@ sealed class ScriptedCloud : IDisposable
             string answer = "{}";
             if (path.EndsWith("/token"))
                 answer = "{\"access_token\":\"a\",\"expires_in\":1800,\"refresh_token\":\"r\"}";
-            else if (path.Contains("/locations/"))
+            else if (path.EndsWith("/locations") && context.Request.QueryString["apikey"] != null)
             {
                 Interlocked.Increment(ref LocationCalls);
                 context.Response.StatusCode = Status;

@@ -126,9 +126,9 @@ public class HoneywellThermostat : CPLLCHVACDevice, IHoneywellDevice
         // as TCC, which gets no smart hold modes.
         setTcc(changeableSettings?["scheduleAction"] is null);
 
-        // The mode list is read from the fanModes array; if it is missing the list is empty and
+        // The mode list is read from the allowedModes array; if it is missing the list is empty and
         // only Off is offered.
-        List<string>? changeableValues = (thing["fanModes"] as JArray)?.Select(text).ToList();
+        List<string>? changeableValues = (thing["allowedModes"] as JArray)?.Select(text).ToList();
         changeableValues ??= new List<string>();
         List<string> changeable = changeableValues;
 

@@ -482,7 +482,7 @@ public class SOLNOTECHoneywellHome : SOLNOTEC.BaseClass.SOLNOTECBaseActions
                 if (isPaused() || !ensureToken())
                     { return; }
 
-                text    = api.getString("v2/locations/" + consumerKey(), 1);
+                text    = api.getString("v2/locations?apikey=" + consumerKey(), 1);
 
                 // Checked after each response so that a 429 pauses the calls that follow.
                 noteRateLimit();
@@ -521,7 +521,8 @@ public class SOLNOTECHoneywellHome : SOLNOTEC.BaseClass.SOLNOTECBaseActions
                 // strike is counted and isOnline is left unchanged.
                 onConsole?.Invoke($"Unreadable device list — this refresh applied nothing: {ex.Message} — will retry"); } }
 
-        if (list == null)
+        // A sign-out since the lock was released leaves the list unapplied.
+        if (list == null || salt != terminus)
             { return; }
 
         // Reaching here counts as success, so isOnline is set and strikes are reset.
@@ -593,9 +594,10 @@ public class SOLNOTECHoneywellHome : SOLNOTEC.BaseClass.SOLNOTECBaseActions
                 onUpdate?.Invoke(each.asBase); }
 
         // terminus differs from the value read before the lock when SignOut ran after the lock was
-        // released, so whatever apply set is overridden and the devices are marked unavailable.
+        // released, so whatever apply set is overridden: the driver is offline and the devices are
+        // marked unavailable.
         if (salt != terminus)
-            { markAvailable(false); } // signed out mid-flight
+            { isOnline = false; markAvailable(false); } // signed out mid-flight
     }
 
     /// <summary>

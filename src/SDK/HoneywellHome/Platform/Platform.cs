@@ -466,7 +466,7 @@ public class Platform : CPLLCSDKPlatform
         try
         {
             var id = (gfo().getString("157ad6d92c9-5") ?? string.Empty).Trim();
-            var link = activeClient != null ? activeClient.apiUrl : SOLNOTECHoneywellHome.cApi;
+            var link = activeClient?.apiUrl ?? SOLNOTECHoneywellHome.cApi;
             // Without a client id the field shows a fixed value. Otherwise the authorize URL is
             // built from the id and the current client's API URL, or the default base URL.
             gfo().setLive("157ad6d92c9-11", id == string.Empty ? "157ad6d92c9-14" : SOLNOTECHoneywellHome.authorizeUrl(id, "157ad6d92c9-14", "157ad6d892c-28", link));
