@@ -90,11 +90,12 @@ public class HoneywellCloud : IDisposable
             if (request.HttpMethod == "GET" && path == "/v2/oauth2/authorize") return authorize(query["client_id"] ?? string.Empty, query["state"]);
             if (request.HttpMethod == "POST" && path == "/v2/oauth2/token") return token(request.Headers["Authorization"], HttpUtility.ParseQueryString(text));
             var bearer = bearerClient(request.Headers["Authorization"]);
+            // Both device endpoints take the bearer's client id as apikey.
+            var keyed = bearer != null && bearer == query["apikey"];
             if (request.HttpMethod == "GET" && path == "/v2/locations")
-                return bearer != null && bearer == query["apikey"]
-                    ? (200, data["locations"]!.DeepClone()) : error(401, "invalid_token");
+                return keyed ? (200, data["locations"]!.DeepClone()) : error(401, "invalid_token");
             if (request.HttpMethod == "POST" && path.StartsWith("/v2/devices/thermostats/"))
-                return bearer != null && bearer == query["apikey"]
+                return keyed
                     ? thermostat(Uri.UnescapeDataString(path.Substring("/v2/devices/thermostats/".Length)), query["locationId"], text)
                     : error(401, "invalid_token");
         }
