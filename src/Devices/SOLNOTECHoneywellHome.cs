@@ -54,14 +54,14 @@ public class SOLNOTECHoneywellHome : SOLNOTEC.BaseClass.SOLNOTECBaseActions
     /// True after the token endpoint refused the client credentials, so that error is raised once
     /// until a grant succeeds again.
     /// </summary>
-    private bool             outage                 = false;
+    private bool             credentialsRefused     = false;
     /// <summary>
     /// True during a run of refused grants or tokens, so the refusal error is raised once per run;
     /// any later non-refused device answer clears it.
     /// </summary>
     private bool             rejected               = false;
     // SignOut() generation.
-    private volatile int     terminus               = 0;
+    private volatile int     signOutGeneration      = 0;
     // Consecutive refreshes that failed for a reason other than a refused token.
     private int              strikes                = 0;
     //
@@ -193,7 +193,7 @@ public class SOLNOTECHoneywellHome : SOLNOTEC.BaseClass.SOLNOTECBaseActions
                 if (h.Status == 401 || h.Status == 403)
                     return false;
                 // Any other error status earns no verdict either way.
-                return h.Status < 400 ? true : (bool?)null;
+                return h.Status < 400 ? true : null;
             }
         }
         catch (Exception ex)
@@ -222,15 +222,15 @@ public class SOLNOTECHoneywellHome : SOLNOTEC.BaseClass.SOLNOTECBaseActions
         // ending the session.
         if (status == false && signin != null && signin.Answered) {
             if (signin.Status == 401 || signin.Status == 403 || tokenResponse.Contains("invalid_client"))
-                { if (!outage)
+                { if (!credentialsRefused)
                       onError?.Invoke(string.Format("token request refused ({0}): confirm the clientId, clientSecret and redirectUri credentials", signin.Status));
-                  outage  = true;
+                  credentialsRefused  = true;
                   return null; }
         }
 
-        // A granted token ends the credential outage, so a later outage is reported again.
+        // A granted token ends the credential refusal, so a later refusal is reported again.
         if (status == true)
-            { outage    = false; }
+            { credentialsRefused    = false; }
 
         return status;
     }
@@ -270,7 +270,7 @@ public class SOLNOTECHoneywellHome : SOLNOTEC.BaseClass.SOLNOTECBaseActions
                 onConsole?.Invoke($"Token request failed ({signin.Status}): {reply}");
                 // An outcome of Later gives null, the same as no answer; any other failure returns
                 // false.
-                return (signin.Outcome == HttpOutcome.Later) ? null : (bool?)false; }
+                return (signin.Outcome == HttpOutcome.Later) ? null : false; }
 
             // A body that is not JSON throws here and ends in the catch, which returns null.
             JObject contents    = JObject.Parse(reply);
@@ -467,7 +467,7 @@ public class SOLNOTECHoneywellHome : SOLNOTEC.BaseClass.SOLNOTECBaseActions
             { return; }
 
         // Serialized with sign-in, sign-out and commands.
-        int salt = terminus;
+        int generation = signOutGeneration;
         JArray? list    = null;
         lock (connect) {
             if (final || api == null)
@@ -478,7 +478,7 @@ public class SOLNOTECHoneywellHome : SOLNOTEC.BaseClass.SOLNOTECBaseActions
             // At most two passes: a Refused answer clears the token so the second pass's
             // ensureToken fetches a fresh grant; a pause or a missing token ends the refresh with
             // no change.
-            for (int seat = 0; seat < 2; seat++) {
+            for (int pass = 0; pass < 2; pass++) {
                 if (isPaused() || !ensureToken())
                     { return; }
 
@@ -522,7 +522,7 @@ public class SOLNOTECHoneywellHome : SOLNOTEC.BaseClass.SOLNOTECBaseActions
                 onConsole?.Invoke($"Unreadable device list — this refresh applied nothing: {ex.Message} — will retry"); } }
 
         // A sign-out since the lock was released leaves the list unapplied.
-        if (list == null || salt != terminus)
+        if (list == null || generation != signOutGeneration)
             { return; }
 
         // Reaching here counts as success, so isOnline is set and strikes are reset.
@@ -535,38 +535,37 @@ public class SOLNOTECHoneywellHome : SOLNOTEC.BaseClass.SOLNOTECBaseActions
         var present     = new HashSet<string>();
 
         foreach (var entry in list.OfType<JObject>()) {
-            // place and thermes come from the location entry and are shared by all of its devices;
-            // thermes is passed to apply as its second argument.
+            // place and address come from the location entry and are shared by all of its devices;
+            // address is passed to apply as its second argument.
             string  place   = HoneywellJson.text(entry["geoLocationRasterUri"]);
-            string  thermes = HoneywellJson.text(entry["apiDeviceId"]);
-            var     stamps  = entry["devices"] as JArray;
-            foreach (var each in (stamps ?? null)?.OfType<JObject>() ?? Enumerable.Empty<JObject>()) {
-                var    crypt = new {id=HoneywellJson.text(each["deviceMacAddress"])};
+            string  address = HoneywellJson.text(entry["apiDeviceId"]);
+            var     locationDevices = entry["devices"] as JArray;
+            foreach (var each in locationDevices?.OfType<JObject>() ?? Enumerable.Empty<JObject>()) {
+                string  mac     = HoneywellJson.text(each["deviceMacAddress"]);
                 // Entries without a deviceMacAddress, or of a class kindOf does not know, are
                 // skipped and not counted as present, so a stored device listed that way is swept
                 // as missing.
-                if (crypt.id == string.Empty)
+                if (mac == string.Empty)
                     {continue;}
 
                 var     kind    = HoneywellJson.kindOf(each);
                 if (kind == null)
                     {continue;} // not a kind this driver controls
 
-                present.Add(crypt.id);
+                present.Add(mac);
 
                 bool        created = false;
                 IHoneywellDevice?   unit;
                 // Lookup and insert happen under locker, while apply and the callbacks run outside
                 // it.
                 lock (locker) {
-                    unit = items.FirstOrDefault(x => x.ID == crypt.id);
+                    unit = items.FirstOrDefault(x => x.ID == mac);
                     if (unit == null) {
                         // The kind picks the class only on creation; later entries with the same
                         // MAC are applied to the existing object whatever their kind.
-                        IHoneywellDevice    maker = kind == HoneywellKind.thermostat
-                                                  ? (IHoneywellDevice)new HoneywellThermostat(this, crypt.id, place)
-                                                  : (IHoneywellDevice)new HoneywellLeakDetector(this, crypt.id, place);
-                        unit = maker;
+                        unit = kind == HoneywellKind.thermostat
+                             ? new HoneywellThermostat(this, mac, place)
+                             : new HoneywellLeakDetector(this, mac, place);
                         unit.asBase.onConsole   = onConsole;
                         unit.asBase.onException = onException;
                         items.Add(unit);
@@ -576,27 +575,26 @@ public class SOLNOTECHoneywellHome : SOLNOTEC.BaseClass.SOLNOTECBaseActions
                     // ToString serves as a change signature, so onUpdate fires only when apply
                     // changed a field it includes; a new device gets onAdd instead.
                     string  signature   = unit.ToString();
-                    unit.apply(each, thermes, false);
+                    unit.apply(each, address, false);
                     if (created)
                         { onAdd?.Invoke(unit.asBase);    }
                     else if (unit.ToString() != signature)                  // only real updates are reported
                         { onUpdate?.Invoke(unit.asBase); } }
                 catch (Exception ex)
-                    { onException?.Invoke("device " + crypt.id, ex); } } }
+                    { onException?.Invoke("device " + mac, ex); } } }
 
         // Missing devices are taken from a snapshot, and each one is set unavailable and reported
         // on every refresh in which it is absent.
-        Func<IHoneywellDevice, bool> missing = x => !present.Contains(x.ID);
-        List<IHoneywellDevice>   gone    = devices.Where(missing).ToList();
+        List<IHoneywellDevice>   gone    = devices.Where(x => !present.Contains(x.ID)).ToList();
 
         foreach (var each in gone) {
                 each.asBase.isAvailable = false;
                 onUpdate?.Invoke(each.asBase); }
 
-        // terminus differs from the value read before the lock when SignOut ran after the lock was
-        // released, so whatever apply set is overridden: the driver is offline and the devices are
+        // signOutGeneration differs from the value read before the lock when SignOut ran after the
+        // lock was released, so whatever apply set is overridden: the driver is offline and the devices are
         // marked unavailable.
-        if (salt != terminus)
+        if (generation != signOutGeneration)
             { isOnline = false; markAvailable(false); } // signed out mid-flight
     }
 
@@ -636,7 +634,7 @@ public class SOLNOTECHoneywellHome : SOLNOTEC.BaseClass.SOLNOTECBaseActions
         lock (connect) {
             // Bumping the generation lets a refresh that is still applying its list notice the
             // sign-out.
-            terminus++;
+            signOutGeneration++;
             refreshToken      = string.Empty;
             token             = string.Empty;
             isOnline          = false;
@@ -673,7 +671,7 @@ public class SOLNOTECHoneywellHome : SOLNOTEC.BaseClass.SOLNOTECBaseActions
         // queue is read once into q; when it is absent (before Link or after Dispose) or
         // TryEnqueue refuses, the action is dropped with a console note and is not retried.
         var q = queue;
-        if (q == null || !q.TryEnqueue(() => finish()))
+        if (q == null || !q.TryEnqueue(finish))
         { onConsole?.Invoke("Refresh: device discarded — polling worker not available"); }
     }
 
@@ -687,7 +685,7 @@ public class SOLNOTECHoneywellHome : SOLNOTEC.BaseClass.SOLNOTECBaseActions
         lock (connect) {
             // Uses the same two-pass refusal handling as refreshDevices; after SignOut api is null
             // and the send returns false.
-            for (int seat = 0; seat < 2; seat++) {
+            for (int pass = 0; pass < 2; pass++) {
                 if (api == null || isPaused() || !ensureToken())
                     { return false; }
 
