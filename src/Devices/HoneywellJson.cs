@@ -37,7 +37,7 @@ public static class HoneywellJson
         // "True" or "TRUE" become true, while "1" or "yes" give null.
         string  t   = text(token).ToLowerInvariant();
         return (t == "true" ? true
-              : (t == "false" ? false : (bool?)null));
+              : (t == "false" ? false : null));
     }
 
     public static JObject? obj(JToken? token)
@@ -52,8 +52,8 @@ public static class HoneywellJson
     {
         string  t   = text(device?["deviceClass"]);
         // The match is case-sensitive, so "thermostat" returns null and the device is skipped.
-        return t == "Thermostat"   ? (HoneywellKind?) HoneywellKind.thermostat
-             : t == "WaterLeakLwd" ? (HoneywellKind?) HoneywellKind.leakDetector
+        return t == "Thermostat"   ? HoneywellKind.thermostat
+             : t == "WaterLeakLwd" ? HoneywellKind.leakDetector
              : null;
     }
 }

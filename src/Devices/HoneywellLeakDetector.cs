@@ -13,17 +13,17 @@ using SOLNOTEC.BaseClass;
 
 public class HoneywellLeakDetector : SOLNOTECSensorDevice, IHoneywellDevice
 {
-    private string   where;
+    private string   placeName;
 
-    public      string   location     => where;
+    public      string   location     => placeName;
 
     /// <summary>
     /// ID, serial number and name all start as the MAC; apply replaces Name once the service sends
     /// one, and location keeps the value given here.
     /// </summary>
-    internal HoneywellLeakDetector(SOLNOTECHoneywellHome gateway, string mac, string geoLocationRasterUri)
+    internal HoneywellLeakDetector(SOLNOTECHoneywellHome gateway, string mac, string place)
     {
-        setLocation(geoLocationRasterUri);
+        setLocation(place);
         ID              = mac;
         SerialNumber    = mac;
         Name            = mac;
@@ -36,9 +36,9 @@ public class HoneywellLeakDetector : SOLNOTECSensorDevice, IHoneywellDevice
     //// IHoneywellDevice ////
 
     private void setLocation(string v)
-    { where = v; }
+    { placeName = v; }
 
-    public      SOLNOTEC.BaseClass.SOLNOTECBaseDevice asBase => this;
+    public      SOLNOTECBaseDevice asBase => this;
 
     public override string ToString()
     {
@@ -50,22 +50,22 @@ public class HoneywellLeakDetector : SOLNOTECSensorDevice, IHoneywellDevice
     /// <summary>
     /// Adopts one device's entry; command is not used here.
     /// </summary>
-    public void apply(JObject contents, string geoLocationRasterUri, bool command)
+    public void apply(JObject contents, string address, bool command)
     {
         onConsole?.Invoke($"apply: {Name}");
 
         // An empty name or revision leaves the earlier value in place.
-        string? label   = HoneywellJson.text(contents["name"]);
+        string  label   = HoneywellJson.text(contents["name"]);
         if (label != string.Empty)
-            { Name                       = label!; }
+            { Name                       = label; }
 
-        string? firmware    = HoneywellJson.text(contents["softwareRevision"]);
+        string  firmware    = HoneywellJson.text(contents["softwareRevision"]);
         if (firmware != string.Empty)
-            { FirmwareVersion            = firmware!; }
+            { FirmwareVersion            = firmware; }
 
         // The address comes from the second argument, which refreshDevices fills from the
         // location's apiDeviceId.
-        Address             = geoLocationRasterUri ?? string.Empty;
+        Address             = address ?? string.Empty;
 
         //// availability and water
 

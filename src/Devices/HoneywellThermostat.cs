@@ -36,7 +36,7 @@ public class HoneywellThermostat : CPLLCHVACDevice, IHoneywellDevice
     /// Lock shared by apply and sendCommand, so a polled payload and a command result are never
     /// merged into deviceValues at the same time.
     /// </summary>
-    private readonly object device = new object();
+    private readonly object deviceLock = new object();
 
     private readonly SOLNOTECHoneywellHome home;
     /// <summary>
@@ -128,22 +128,20 @@ public class HoneywellThermostat : CPLLCHVACDevice, IHoneywellDevice
 
         // The mode list is read from the allowedModes array; if it is missing the list is empty and
         // only Off is offered.
-        List<string>? changeableValues = (thing["allowedModes"] as JArray)?.Select(text).ToList();
-        changeableValues ??= new List<string>();
-        List<string> changeable = changeableValues;
+        List<string> allowedModes = (thing["allowedModes"] as JArray)?.Select(text).ToList() ?? new List<string>();
 
         modes.Add("Off", "Off");
-        if (changeable.Contains("Heat")) { modes.Add("Heat", "Heat"); }
-        if (changeable.Contains("Cool")) { modes.Add("Cool", "Cool"); }
+        if (allowedModes.Contains("Heat")) { modes.Add("Heat", "Heat"); }
+        if (allowedModes.Contains("Cool")) { modes.Add("Cool", "Cool"); }
         // Auto is offered when listed, or on TCC devices that list both Heat and Cool.
-        if (changeable.Contains("Auto") || isTcc && changeable.Contains("Heat") && changeable.Contains("Cool")) { modes.Add("Auto", "Auto"); }
-        if (changeable.Contains(cEmergency)) { modes.Add("Emergency", cEmergency); }
+        if (allowedModes.Contains("Auto") || isTcc && allowedModes.Contains("Heat") && allowedModes.Contains("Cool")) { modes.Add("Auto", "Auto"); }
+        if (allowedModes.Contains(cEmergency)) { modes.Add("Emergency", cEmergency); }
 
         // Fan options come from modeLimits.data.fanModes with duplicates removed; only Circulate,
         // On and Auto are recognised and other entries are ignored.
-        IEnumerable<string> modeLimitFunctions = (obj(obj(thing["modeLimits"])?["data"])?["fanModes"] as JArray)?.Select(text).Distinct()
+        IEnumerable<string> fanModeNames = (obj(obj(thing["modeLimits"])?["data"])?["fanModes"] as JArray)?.Select(text).Distinct()
           ?? Enumerable.Empty<string>();
-        foreach (var fan in modeLimitFunctions)
+        foreach (var fan in fanModeNames)
         {
             if (fan == cCirculate && !fanModes.ContainsKey(cCirculate))
             { fanModes.Add(cCirculate, cCirculate); }
@@ -182,11 +180,11 @@ public class HoneywellThermostat : CPLLCHVACDevice, IHoneywellDevice
         limitsComputed = true;
     } //! updateCapabilities(thing)
 
-    public void apply(JObject thing, string? place, bool command)
+    public void apply(JObject thing, string? address, bool command)
     {
         onConsole?.Invoke($"HoneywellThermostat.updateSelf: {Name} command={command}");
 
-        lock (device)
+        lock (deviceLock)
         {
             if (!limitsComputed) { updateCapabilities(thing); }
 
@@ -202,7 +200,7 @@ public class HoneywellThermostat : CPLLCHVACDevice, IHoneywellDevice
             setDeviceModel(text(thing["model"]));
             if (deviceModel != string.Empty) Model = deviceModel + " Thermostat";
 
-            Address = place ?? string.Empty;
+            Address = address ?? string.Empty;
             // A payload without isAlive counts as available.
             isAvailable = flag(thing["isAlive"]) ?? true;
             // A missing or negative deadband is stored as 0.
@@ -214,7 +212,7 @@ public class HoneywellThermostat : CPLLCHVACDevice, IHoneywellDevice
             double? relativeHumidity = number(thing["indoorHumidity"]);
             // Humidity is accepted unless the sensor-not-fault field reads "false".
             if (relativeHumidity.HasValue && text(thing["indoorHumiditySensorNotFault"]) != "false")
-            { hasHumidity = true; humidity = relativeHumidity!.Value; }
+            { hasHumidity = true; humidity = relativeHumidity.Value; }
 
             double? localOutdoorTemp = number(thing["outdoorTemperature"]);
             // Once an outdoor reading arrives, hasOutdoorTemp stays true even if later payloads
@@ -222,7 +220,7 @@ public class HoneywellThermostat : CPLLCHVACDevice, IHoneywellDevice
             if (localOutdoorTemp.HasValue)
             {
                 setHasOutdoorTemp(true);
-                setOutdoorTemp(localOutdoorTemp!.Value);
+                setOutdoorTemp(localOutdoorTemp.Value);
             } //! local temp sensor
 
             setEquipment(text(obj(thing["cfgEquipmentOutputStatus"])?["mode"]));
@@ -242,8 +240,8 @@ public class HoneywellThermostat : CPLLCHVACDevice, IHoneywellDevice
               ? string.Empty
               : text(obj(obj(obj(thing["modeLimits"])?["data"])?["changeableValues"])?["mode"]);
             syncChangeableValues(fanMode);
-        } //! lock updateSelf
-    } //! updateSelf(thing)
+        } //! lock apply
+    } //! apply(thing, address, command)
 
     /// <summary>
     /// Derives acMode, setpoints, the auto setpoint, fan and hold state from deviceValues; both
@@ -283,7 +281,7 @@ public class HoneywellThermostat : CPLLCHVACDevice, IHoneywellDevice
             // unchanged.
             string smartMode = text(deviceValues["scheduleAction"]);
             if (smartMode == "RunSchedule") currentSmart = cSchedule;
-            else if ((smartMode == "TemporaryHold" || smartMode == "VacationHold"))
+            else if (smartMode == "TemporaryHold" || smartMode == "VacationHold")
             { currentSmart = cTemporary; }
             else if (smartMode == "Hold" || smartMode == "ActivateVacationHold")
             { currentSmart = cPermanent; }
@@ -350,11 +348,11 @@ public class HoneywellThermostat : CPLLCHVACDevice, IHoneywellDevice
         } //! permanence and schedule in non-TCC
 
         return command;
-    } //! changeCommand(newMode, setHeatC, setCoolC, setPermanent, setSmartMode)
+    } //! changeCommand(newMode, setHeatF, setCoolF, setPermanent, setSmartMode)
 
     ///! whole command values are sent as integers
     private static JToken commandNumber(double num)
-      => num == Math.Floor(num) ? new JValue((long)num) : (JToken)new JValue(num);
+      => num == Math.Floor(num) ? new JValue((long)num) : new JValue(num);
 
     ///! create command network message
     private bool sendCommand(JObject newThing)
@@ -366,7 +364,7 @@ public class HoneywellThermostat : CPLLCHVACDevice, IHoneywellDevice
         if (!home.putCommand($"v2/devices/thermostats/{Uri.EscapeDataString(ID)}", location, newThing))
         { return false; }
 
-        lock (device)
+        lock (deviceLock)
         {
             // The sent values become the cached state right away rather than waiting for the next
             // poll.
@@ -377,7 +375,7 @@ public class HoneywellThermostat : CPLLCHVACDevice, IHoneywellDevice
 
             // An empty fan mode keeps currentFanMode as it is during this resync.
             syncChangeableValues(string.Empty);
-        } //! device
+        } //! deviceLock
 
         return true;
     } //! sendCommand(newCommand)
@@ -480,6 +478,6 @@ public class HoneywellThermostat : CPLLCHVACDevice, IHoneywellDevice
         onConsole?.Invoke($"HoneywellThermostat.syncChangeableValues: {Name}");
         // No state changes here; new values arrive when the home service next calls apply.
         home.Refresh();
-    } //! syncChangeableValues()
+    } //! sync()
 
 }

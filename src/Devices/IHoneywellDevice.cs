@@ -19,5 +19,5 @@ public interface IHoneywellDevice
 
     SOLNOTECBaseDevice asBase { get; }
 
-    void apply(JObject thing, string? place, bool command);
+    void apply(JObject thing, string? address, bool command);
 }
