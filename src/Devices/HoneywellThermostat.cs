@@ -371,7 +371,7 @@ public class HoneywellThermostat : CPLLCHVACDevice, IHoneywellDevice
             foreach (JProperty jp in newThing.Properties())
             { deviceValues[jp.Name] = jp.Value.DeepClone(); }
 
-            blockedUntil = DateTime.UtcNow.AddSeconds(60);
+            blockedUntil = DateTime.UtcNow.AddSeconds(SOLNOTECHoneywellHome.cHoldSeconds);
 
             // An empty fan mode keeps currentFanMode as it is during this resync.
             syncChangeableValues(string.Empty);

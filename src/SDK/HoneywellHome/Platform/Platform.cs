@@ -111,7 +111,7 @@ public class Platform : CPLLCSDKPlatform
         gfo().addString("157ad6d92c9-8", "157ad6d92c9-9", "157ad6d92c9-10");
         gfo().addURL("157ad6d92c9-11", "157ad6d92c9-12", "157ad6d92c9-13", "157ad6d92c9-14", "157ad6d892c-1", true);
         gfo().addString("157ad6d892c-2", "157ad6d892c-3", "157ad6d892c-4");
-        gfo().addPollingSeconds(300, 60, 3600, "157ad6d892c-5");
+        gfo().addPollingSeconds(SOLNOTECHoneywellHome.cDefault, SOLNOTECHoneywellHome.cMinimum, 3600, "157ad6d892c-5");
         gfo().addTempScale();
         gfo().addNativeSensors();
 
