@@ -79,22 +79,21 @@ namespace SOLNOTEC.License
 
 		public void Start()
 		{
-			var text = assembly.GetName().Name;
+			var assemblyName = assembly.GetName().Name;
 			driverVersion = SOLNOTECLicenseFiles.driverVersion(assembly);
 			// An empty version keeps the placeholder text.
 			if (driverVersion == string.Empty)
 			{
 				driverVersion = "(see module)";
 			}
-			onConsole?.Invoke("SOLNOTECDebugSwitch.Start: debug mode subscribing to " + text);
+			onConsole?.Invoke("SOLNOTECDebugSwitch.Start: debug mode subscribing to " + assemblyName);
 			if (atStart)
 			{
 				CrestronConsole.PrintLine(module + " " + driverVersion + " running in debug mode.");
 			}
-			moduleFlag = new SOLNOTECFileFlag("\\DIGITALOUT", text);
+			moduleFlag = new SOLNOTECFileFlag("\\DIGITALOUT", assemblyName);
 			debugFlag = new SOLNOTECFileFlag("\\DIGITALOUT", "debug-module.flag");
-			SOLNOTECFileFlag[] array = new SOLNOTECFileFlag[2] { moduleFlag, debugFlag };
-			foreach (SOLNOTECFileFlag fileFlag in array)
+			foreach (SOLNOTECFileFlag fileFlag in new[] { moduleFlag, debugFlag })
 			{
 				fileFlag.onException = onFlagException;
 				fileFlag.onChanged = onFlagChanged;

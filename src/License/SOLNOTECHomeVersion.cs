@@ -97,8 +97,8 @@ namespace SOLNOTEC.License
 			Match match = Match.Empty;
 			// Two spellings of the version key are tried in order and the first match wins; a null
 			// response is treated as empty.
-			string[] expression = new string[2] { "processOSversion=((\\d+).(\\d+).\\d+)", "processOSVer=((\\d+).(\\d+).\\d+)" };
-			foreach (string pattern in expression)
+			string[] patterns = { "processOSversion=((\\d+).(\\d+).\\d+)", "processOSVer=((\\d+).(\\d+).\\d+)" };
+			foreach (string pattern in patterns)
 			{
 				match = Regex.Match(message ?? string.Empty, pattern + " \\(Tag=([\\w ]*)\\)");
 				if (match.Success)
