@@ -224,13 +224,13 @@ public class SOLNOTECHoneywellHome : SOLNOTEC.BaseClass.SOLNOTECBaseActions
             if (signin.Status == 401 || signin.Status == 403 || tokenResponse.Contains("invalid_client"))
                 { if (!credentialsRefused)
                       onError?.Invoke(string.Format("token request refused ({0}): confirm the clientId, clientSecret and redirectUri credentials", signin.Status));
-                  credentialsRefused  = true;
+                  credentialsRefused = true;
                   return null; }
         }
 
         // A granted token ends the credential refusal, so a later refusal is reported again.
         if (status == true)
-            { credentialsRefused    = false; }
+            { credentialsRefused = false; }
 
         return status;
     }
@@ -592,8 +592,8 @@ public class SOLNOTECHoneywellHome : SOLNOTEC.BaseClass.SOLNOTECBaseActions
                 onUpdate?.Invoke(each.asBase); }
 
         // signOutGeneration differs from the value read before the lock when SignOut ran after the
-        // lock was released, so whatever apply set is overridden: the driver is offline and the devices are
-        // marked unavailable.
+        // lock was released, so whatever apply set is overridden: the driver is offline and the
+        // devices are marked unavailable.
         if (generation != signOutGeneration)
             { isOnline = false; markAvailable(false); } // signed out mid-flight
     }
